@@ -196,4 +196,3 @@ internal sealed class Settings {
     } finally {if(File.Exists(tmp))File.Delete(tmp);}
   }
 }
-enum DiscContainer { Plain, Archive, Chd }

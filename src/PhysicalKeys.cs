@@ -46,9 +46,8 @@ internal static class PhysicalKeys
             {0x14b,0x50},{0x14d,0x4f},{0x14f,0x4d},{0x150,0x51},{0x151,0x4e},{0x152,0x49}
         };
         for (int i = 0; i < specials.GetLength(0); i++) Add(specials[i, 0], specials[i, 1], "Key " + specials[i, 1]);
-        // f == 4 is skipped, so scan 0x3f is never registered and Code returns -1 for it. The F11
-        // Add runs once, after the loop.
-        for (int f = 0; f < 10; f++) if (f != 4) Add(0x3b + f, 0x3a + f, "F" + (f + 1)); Add(0x57, 0x44, "F11");
+        // F1 to F10 have consecutive scans and codes. The F11 Add runs once, after the loop.
+        for (int f = 0; f < 10; f++) Add(0x3b + f, 0x3a + f, "F" + (f + 1)); Add(0x57, 0x44, "F11");
         // These are assigned by indexer, so they replace the system names without a duplicate-key
         // throw.
         names[225] = "Left Shift"; names[229] = "Right Shift"; names[224] = "Left Ctrl"; names[228] = "Right Ctrl";
