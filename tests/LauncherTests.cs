@@ -28,3 +28,42 @@ public class LauncherTests
         Assert.Equal("F5", PhysicalKeys.Name(PhysicalKeys.Code(0x3f)));
     }
 }
+
+public class SettingsTests
+{
+    [Fact]
+    public void SaveWritesValuesAndBindingsAndKeepsOtherKeys()
+    {
+        var dir = InstallTests.Temp(); var ini = Path.Combine(dir, "RacerRevengePC.ini");
+        File.WriteAllText(ini, "[Custom]\nFoo=bar\n[Video]\nGamma=2\n");
+        var s = Settings.Read(dir);
+        s.Width = 1600; s.Maximized = false; s.Device = "Keyboard"; s.P1 = 5;
+        var brake = KeyboardLayout.For(0).First(a => a.Id == "Brake");
+        s.Keyboard.Set(0, brake, PhysicalKeys.Code(0x3f));
+        PadLayout.Assign(s.Controllers.Items[1, 2].Buttons, 0, 2);
+        s.Save(dir);
+        var text = File.ReadAllText(ini);
+        Assert.Contains("Foo=bar", text); Assert.Contains("Gamma=2", text);
+        var back = Settings.Read(dir);
+        Assert.Equal(1600, back.Width); Assert.False(back.Maximized); Assert.Equal("Keyboard", back.Device); Assert.Equal(5, back.P1);
+        Assert.Equal(0x3e, back.Keyboard.Get(0, brake));
+        Assert.Equal(2, back.Controllers.Items[1, 2].Buttons[0]);
+    }
+
+    [Fact]
+    public void KeyboardDefaultsAreKnownAndUniqueAndBadValuesKeepThem()
+    {
+        var layout = new KeyboardLayout();
+        for (int f = 0; f < 2; f++)
+        {
+            var codes = KeyboardLayout.For(f).Select(a => layout.Get(f, a)).ToArray();
+            Assert.Equal(codes.Length, codes.Distinct().Count());
+            Assert.DoesNotContain(codes, c => PhysicalKeys.Name(c).StartsWith("Scan "));
+        }
+        var boost = KeyboardLayout.For(1).First(a => a.Id == "Boost");
+        layout.Load((section, key) => key == "Boost" ? "9999" : "");
+        Assert.Equal(new KeyboardLayout().Get(1, boost), layout.Get(1, boost));
+        layout.Set(1, boost, 0); layout.Reset(0);
+        Assert.Equal(0, layout.Get(1, boost));
+    }
+}
