@@ -8,7 +8,7 @@ public class LauncherTests
 {
     static readonly string Locator = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RacerRevenge.install-path");
 
-    static Control[] All(Control root) { return root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))).ToArray(); }
+    internal static Control[] All(Control root) { return root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))).ToArray(); }
 
     [Fact]
     public void StartsOnTheSetupPageWithoutAnInstall()
