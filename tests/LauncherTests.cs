@@ -67,3 +67,42 @@ public class SettingsTests
         Assert.Equal(0, layout.Get(1, boost));
     }
 }
+
+public class PlayTests
+{
+    [Fact]
+    public void PlayStartsTheGameWithTheTestFlagAndClosesTheLauncher()
+    {
+        var root = InstallTests.Temp(); var dest = Install.Run(InstallTests.Dump(root), "", "", Path.Combine(root, "game"), (p, m) => { });
+        var form = new LauncherForm(true);
+        form.Show();
+        for (int i = 0; i < 100 && !form.IsDisposed; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+        Assert.True(form.IsDisposed);
+        var started = Path.Combine(dest, "started.txt");
+        for (int i = 0; i < 300 && !File.Exists(started); i++) System.Threading.Thread.Sleep(50);
+        Assert.Equal("--assets .\n" + dest + "\n", File.ReadAllText(started));
+        Assert.True(File.Exists(Path.Combine(dest, "RacerRevengePC.ini")));
+    }
+
+    [Fact]
+    public void OpenGameFolderRunsExplorerWithTheFolder()
+    {
+        var root = InstallTests.Temp(); var dest = Install.Run(InstallTests.Dump(root), "", "", Path.Combine(root, "game"), (p, m) => { });
+        var bin = Directory.CreateDirectory(Path.Combine(root, "bin")).FullName; var log = Path.Combine(root, "explorer.txt");
+        File.WriteAllText(Path.Combine(bin, "explorer.exe"), "#!/bin/sh\necho \"$@\" > " + log + "\n");
+        System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "explorer.exe")).WaitForExit();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            using (var form = new LauncherForm(false))
+            {
+                form.Show(); Application.DoEvents();
+                LauncherTests.All(form).OfType<Button>().Single(b => b.Text == "Open game folder").PerformClick();
+                for (int i = 0; i < 100 && !File.Exists(log); i++) System.Threading.Thread.Sleep(50);
+                Assert.Equal(dest + "\n", File.ReadAllText(log));
+            }
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+}
