@@ -106,3 +106,90 @@ public class PlayTests
         finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 }
+
+public class BindingDialogTests
+{
+    /// <summary>
+    /// Clicks text on the options page and runs act on the dialog of type T that it opens.
+    /// </summary>
+    static void Dialog<T>(LauncherForm form, string text, Action<T> act) where T : Form
+    {
+        Exception error = null;
+        var timer = new Timer { Interval = 50 };
+        timer.Tick += delegate
+        {
+            var dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+            if (dialog == null) return;
+            timer.Stop();
+            try { act(dialog); dialog.DialogResult = DialogResult.OK; }
+            catch (Exception e) { error = e; dialog.DialogResult = DialogResult.Cancel; }
+        };
+        timer.Start();
+        LauncherTests.All(form).OfType<Button>().Single(b => b.Text == text).PerformClick();
+        timer.Dispose();
+        if (error != null) throw error;
+    }
+
+    static Button Key(Form editor, string label) { return LauncherTests.All(editor).OfType<Button>().Single(b => b.AccessibleName == "Rebind " + label); }
+    static string Status(Form editor) { return LauncherTests.All(editor).OfType<Label>().Single(l => l.AccessibleRole == AccessibleRole.StatusBar).Text; }
+
+    static LauncherForm Options()
+    {
+        var root = InstallTests.Temp(); Install.Run(InstallTests.Dump(root), "", "", Path.Combine(root, "game"), (p, m) => { });
+        var form = new LauncherForm(false); form.Show(); Application.DoEvents(); return form;
+    }
+
+    [Fact]
+    public void KeyboardBindingsBindRefuseClashesAndSurviveSave()
+    {
+        using (var form = Options())
+        {
+            Dialog<BindingEditor>(form, "Keyboard bindings…", editor =>
+            {
+                Key(editor, "Brake").PerformClick(); editor.CaptureScan(0x11);
+                Assert.Equal("W is assigned to Pitch up. Clear that binding first or choose another key.", Status(editor));
+                editor.CaptureScan(0x3f); Assert.Equal("F5", Key(editor, "Brake").Text);
+                Key(editor, "Boost").PerformClick(); editor.CaptureScan(0x153); Assert.Equal("Unbound", Key(editor, "Boost").Text);
+                Key(editor, "Repair").PerformClick(); editor.CaptureScan(1); Assert.Equal("R", Key(editor, "Repair").Text);
+                LauncherTests.All(editor).OfType<Button>().Single(b => b.Text == "Twin engine").PerformClick();
+                Key(editor, "Boost").PerformClick(); editor.CaptureScan(0x40);
+                LauncherTests.All(editor).OfType<Button>().Single(b => b.Text == "Restore layout defaults").PerformClick();
+                Assert.Equal("Key 44", Key(editor, "Boost").Text);
+            });
+            LauncherTests.All(form).OfType<Button>().Single(b => b.Text == "Save settings").PerformClick();
+        }
+        using (var form = new LauncherForm(false))
+        {
+            form.Show(); Application.DoEvents();
+            Dialog<BindingEditor>(form, "Keyboard bindings…", editor =>
+            {
+                Assert.Equal("F5", Key(editor, "Brake").Text); Assert.Equal("Unbound", Key(editor, "Boost").Text);
+            });
+        }
+    }
+
+    [Fact]
+    public void ControllerBindingsOpenForEveryPresetSwapAndSurviveSave()
+    {
+        using (var form = Options())
+        {
+            Dialog<PadEditor>(form, "Controller bindings…", editor =>
+            {
+                var combos = LauncherTests.All(editor).OfType<ComboBox>().ToArray();
+                var players = combos.Single(c => c.AccessibleName == "Player"); var presets = combos.Single(c => c.AccessibleName == "Preset to edit");
+                for (int p = 1; p >= 0; p--) for (int i = 7; i >= 0; i--) { players.SelectedIndex = p; presets.SelectedIndex = i; }
+                var boost = LauncherTests.All(editor).OfType<ComboBox>().Single(c => c.AccessibleName == "Boost");
+                boost.SelectedItem = "Y / Triangle";
+                Assert.Equal("Assignments swapped. Each physical input has one job in this preset.", Status(editor));
+                Assert.Equal("A / Cross", LauncherTests.All(editor).OfType<ComboBox>().Single(c => c.AccessibleName == "Reset pod").SelectedItem);
+            });
+            LauncherTests.All(form).OfType<Button>().Single(b => b.Text == "Save settings").PerformClick();
+        }
+        using (var form = new LauncherForm(false))
+        {
+            form.Show(); Application.DoEvents();
+            Dialog<PadEditor>(form, "Controller bindings…", editor =>
+                Assert.Equal("Y / Triangle", LauncherTests.All(editor).OfType<ComboBox>().Single(c => c.AccessibleName == "Boost").SelectedItem));
+        }
+    }
+}
