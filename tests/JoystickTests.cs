@@ -14,6 +14,7 @@ public class JoystickTests
     [DllImport(Sdl)] static extern int SDL_JoystickDetachVirtual(int index);
     [DllImport(Sdl)] static extern IntPtr SDL_JoystickOpen(int index);
     [DllImport(Sdl)] static extern int SDL_JoystickSetVirtualButton(IntPtr joystick, int button, byte value);
+    [DllImport(Sdl)] static extern int SDL_JoystickSetVirtualHat(IntPtr joystick, int hat, byte value);
     [DllImport(Sdl)] static extern int SDL_JoystickSetVirtualAxis(IntPtr joystick, int axis, short value);
 
     static string Bind(JoystickEditor editor, int row, Action press)
@@ -39,6 +40,7 @@ public class JoystickTests
             Assert.Equal(1, devices.Items.Count);
             var id = ((JoystickInput.Device)devices.SelectedItem).Id;
             Assert.Equal("Button 3", Bind(editor, 0, () => SDL_JoystickSetVirtualButton(stick, 2, 1)));
+            Assert.Equal("Hat 1 up", Bind(editor, 2, () => SDL_JoystickSetVirtualHat(stick, 0, 1)));
             Assert.Equal("Axis 1", Bind(editor, 6, () => SDL_JoystickSetVirtualAxis(stick, 0, 32767)));
             Assert.Contains("a:b2", editor.Draft[id]); Assert.Contains("leftx:a0", editor.Draft[id]);
             LauncherTests.All(editor).OfType<CheckBox>().Single().Checked = true;
