@@ -26,6 +26,11 @@ public class InstallTests
 
     internal static string Temp() { var dir = Path.Combine(Path.GetTempPath(), "rr-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(dir); return dir; }
 
+    /// <summary>
+    /// Installs a fresh dump into a new temporary folder and returns the install.
+    /// </summary>
+    internal static string Installed() { var root = Temp(); return Install.Run(Dump(root), "", "", Path.Combine(root, "game"), (p, m) => { }); }
+
     [Fact]
     public void InstallsFromADumpFolder()
     {

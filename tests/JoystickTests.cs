@@ -21,7 +21,7 @@ public class JoystickTests
     {
         var list = LauncherTests.All(editor).OfType<ListView>().Single();
         list.Items[row].Selected = true; Application.DoEvents();
-        LauncherTests.All(editor).OfType<Button>().Single(b => b.Text == "Listen").PerformClick();
+        LauncherTests.Click(editor, "Listen");
         press();
         for (int i = 0; i < 100 && list.Items[row].SubItems[1].Text == "Unbound"; i++) { System.Threading.Thread.Sleep(20); Application.DoEvents(); }
         return list.Items[row].SubItems[1].Text;
@@ -45,10 +45,10 @@ public class JoystickTests
             Assert.Contains("a:b2", editor.Draft[id]); Assert.Contains("leftx:a0", editor.Draft[id]);
             LauncherTests.All(editor).OfType<CheckBox>().Single().Checked = true;
             Assert.Equal(id, editor.FirstJoystick);
-            LauncherTests.All(editor).OfType<Button>().Single(b => b.Text == "Remove mapping").PerformClick();
+            LauncherTests.Click(editor, "Remove mapping");
             Assert.Equal("", editor.FirstJoystick); Assert.Equal("deadzone:10", editor.Draft[id]);
             SDL_JoystickDetachVirtual(index);
-            LauncherTests.All(editor).OfType<Button>().Single(b => b.Text == "Refresh").PerformClick();
+            LauncherTests.Click(editor, "Refresh");
             Assert.StartsWith("Connect a USB joystick", LauncherTests.All(editor).OfType<Label>().Last().Text);
         }
     }

@@ -9,6 +9,7 @@ public class LauncherTests
     static readonly string Locator = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RacerRevenge.install-path");
 
     internal static Control[] All(Control root) { return root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))).ToArray(); }
+    internal static void Click(Control root, string text) { All(root).OfType<Button>().Single(b => b.Text == text).PerformClick(); }
 
     [Fact]
     public void StartsOnTheSetupPageWithoutAnInstall()
@@ -73,7 +74,7 @@ public class PlayTests
     [Fact]
     public void PlayStartsTheGameWithTheTestFlagAndClosesTheLauncher()
     {
-        var root = InstallTests.Temp(); var dest = Install.Run(InstallTests.Dump(root), "", "", Path.Combine(root, "game"), (p, m) => { });
+        var dest = InstallTests.Installed();
         var form = new LauncherForm(true);
         form.Show();
         for (int i = 0; i < 100 && !form.IsDisposed; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
@@ -87,7 +88,7 @@ public class PlayTests
     [Fact]
     public void OpenGameFolderRunsExplorerWithTheFolder()
     {
-        var root = InstallTests.Temp(); var dest = Install.Run(InstallTests.Dump(root), "", "", Path.Combine(root, "game"), (p, m) => { });
+        var dest = InstallTests.Installed(); var root = Path.GetDirectoryName(dest);
         var bin = Directory.CreateDirectory(Path.Combine(root, "bin")).FullName; var log = Path.Combine(root, "explorer.txt");
         File.WriteAllText(Path.Combine(bin, "explorer.exe"), "#!/bin/sh\necho \"$@\" > " + log + "\n");
         System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "explorer.exe")).WaitForExit();
@@ -98,7 +99,7 @@ public class PlayTests
             using (var form = new LauncherForm(false))
             {
                 form.Show(); Application.DoEvents();
-                LauncherTests.All(form).OfType<Button>().Single(b => b.Text == "Open game folder").PerformClick();
+                LauncherTests.Click(form, "Open game folder");
                 for (int i = 0; i < 100 && !File.Exists(log); i++) System.Threading.Thread.Sleep(50);
                 Assert.Equal(dest + "\n", File.ReadAllText(log));
             }
@@ -125,7 +126,7 @@ public class BindingDialogTests
             catch (Exception e) { error = e; dialog.DialogResult = DialogResult.Cancel; }
         };
         timer.Start();
-        LauncherTests.All(form).OfType<Button>().Single(b => b.Text == text).PerformClick();
+        LauncherTests.Click(form, text);
         timer.Dispose();
         if (error != null) throw error;
     }
@@ -135,7 +136,7 @@ public class BindingDialogTests
 
     static LauncherForm Options()
     {
-        var root = InstallTests.Temp(); Install.Run(InstallTests.Dump(root), "", "", Path.Combine(root, "game"), (p, m) => { });
+        InstallTests.Installed();
         var form = new LauncherForm(false); form.Show(); Application.DoEvents(); return form;
     }
 
@@ -151,12 +152,12 @@ public class BindingDialogTests
                 editor.CaptureScan(0x3f); Assert.Equal("F5", Key(editor, "Brake").Text);
                 Key(editor, "Boost").PerformClick(); editor.CaptureScan(0x153); Assert.Equal("Unbound", Key(editor, "Boost").Text);
                 Key(editor, "Repair").PerformClick(); editor.CaptureScan(1); Assert.Equal("R", Key(editor, "Repair").Text);
-                LauncherTests.All(editor).OfType<Button>().Single(b => b.Text == "Twin engine").PerformClick();
+                LauncherTests.Click(editor, "Twin engine");
                 Key(editor, "Boost").PerformClick(); editor.CaptureScan(0x40);
-                LauncherTests.All(editor).OfType<Button>().Single(b => b.Text == "Restore layout defaults").PerformClick();
+                LauncherTests.Click(editor, "Restore layout defaults");
                 Assert.Equal("Key 44", Key(editor, "Boost").Text);
             });
-            LauncherTests.All(form).OfType<Button>().Single(b => b.Text == "Save settings").PerformClick();
+            LauncherTests.Click(form, "Save settings");
         }
         using (var form = new LauncherForm(false))
         {
@@ -183,7 +184,7 @@ public class BindingDialogTests
                 Assert.Equal("Assignments swapped. Each physical input has one job in this preset.", Status(editor));
                 Assert.Equal("A / Cross", LauncherTests.All(editor).OfType<ComboBox>().Single(c => c.AccessibleName == "Reset pod").SelectedItem);
             });
-            LauncherTests.All(form).OfType<Button>().Single(b => b.Text == "Save settings").PerformClick();
+            LauncherTests.Click(form, "Save settings");
         }
         using (var form = new LauncherForm(false))
         {
