@@ -19,6 +19,8 @@ internal sealed class BindingEditor : Form, IMessageFilter
     readonly Label status = new Label();
     readonly System.Collections.Generic.Dictionary<BindingAction, Button> buttons = new System.Collections.Generic.Dictionary<BindingAction, Button>();
     readonly Button[] tabs = new Button[2];
+    static readonly bool OnMono = System.Type.GetType("Mono.Runtime") != null;
+    static readonly int[] XExtended = { 0x11c, 0x11d, 0x135, 0x137, 0x138, 0, 0x147, 0x148, 0x149, 0x14b, 0x14d, 0x14f, 0x150, 0x151, 0x152, 0x153 };
     BindingAction listening;
     int family;
 
@@ -151,9 +153,13 @@ internal sealed class BindingEditor : Form, IMessageFilter
         // latter covers Alt combinations and F10.
         if (listening == null || !ContainsFocus || (m.Msg != 0x100 && m.Msg != 0x104)) return false;
         long l = m.LParam.ToInt64();
-        // Bit 30 is set on auto-repeat, so only the first press is captured. Bits 16 to 24 hold
-        // the scan code plus the extended flag, so extended 0x48 becomes 0x148.
-        if ((l & 0x40000000L) == 0) CaptureScan((int)((l >> 16) & 0x1ff));
+        // Mono's X11 driver sets bit 30 on every key-down, first press included, and bits 16 to 23
+        // hold the X (evdev) keycode: 9 to 96 are the scan code plus 8, 104 to 119 the extended keys.
+        int x = (int)((l >> 16) & 0xff);
+        if (OnMono) CaptureScan(x >= 9 && x <= 96 ? x - 8 : x >= 104 && x <= 119 ? XExtended[x - 104] : 0);
+        // On Windows bit 30 is set on auto-repeat, so only the first press is captured. Bits 16 to
+        // 24 hold the scan code plus the extended flag, so extended 0x48 becomes 0x148.
+        else if ((l & 0x40000000L) == 0) CaptureScan((int)((l >> 16) & 0x1ff));
         // Returning true swallows the key, repeats included, so Enter, Space or Esc can't also
         // click a button or close the form while listening.
         return true;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Xunit;
 
@@ -85,26 +86,32 @@ public class PlayTests
         Assert.True(File.Exists(Path.Combine(dest, "RacerRevengePC.ini")));
     }
 
+    [DllImport("libc")] static extern int dup(int fd);
+    [DllImport("libc")] static extern int dup2(int fd, int to);
+    [DllImport("libc")] static extern int open(string path, int flags, int mode);
+    [DllImport("libc")] static extern int close(int fd);
+
     [Fact]
     public void OpenGameFolderRunsExplorerWithTheFolder()
     {
-        var dest = InstallTests.Installed(); var root = Path.GetDirectoryName(dest);
-        var bin = Directory.CreateDirectory(Path.Combine(root, "bin")).FullName; var log = Path.Combine(root, "explorer.txt");
-        File.WriteAllText(Path.Combine(bin, "explorer.exe"), "#!/bin/sh\necho \"$@\" > " + log + "\n");
-        System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "explorer.exe")).WaitForExit();
+        var dest = InstallTests.Installed(); var log = Path.Combine(Path.GetDirectoryName(dest), "explorer.txt");
+        var stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../out/stubs"));
         var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        Environment.SetEnvironmentVariable("PATH", stubs + ":" + path);
+        // The stand-in writes its listing to the standard output it inherits, so fd 1 points at the log meanwhile.
+        int saved = dup(1), file = open(log, 0x241, 0x1a4); dup2(file, 1); close(file);
         try
         {
             using (var form = new LauncherForm(false))
             {
                 form.Show(); Application.DoEvents();
                 LauncherTests.Click(form, "Open game folder");
-                for (int i = 0; i < 100 && !File.Exists(log); i++) System.Threading.Thread.Sleep(50);
-                Assert.Equal(dest + "\n", File.ReadAllText(log));
+                for (int i = 0; i < 100 && !File.ReadAllText(log).Contains("  RacerRevengePC.exe\n"); i++) System.Threading.Thread.Sleep(50);
             }
         }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        finally { dup2(saved, 1); close(saved); Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.StartsWith(dest + "\n", File.ReadAllText(log));
+        Assert.Contains("\n  RacerRevengePC.exe\n", File.ReadAllText(log));
     }
 }
 
@@ -134,6 +141,16 @@ public class BindingDialogTests
     static Button Key(Form editor, string label) { return LauncherTests.All(editor).OfType<Button>().Single(b => b.AccessibleName == "Rebind " + label); }
     static string Status(Form editor) { return LauncherTests.All(editor).OfType<Label>().Single(l => l.AccessibleRole == AccessibleRole.StatusBar).Text; }
 
+    /// <summary>
+    /// Feeds a key-down with Mono's lParam (X keycode in bits 16 to 23, bit 30 set) to the editor's filter.
+    /// </summary>
+    static void Press(BindingEditor editor, long lParam)
+    {
+        editor.Activate(); Application.DoEvents();
+        var m = Message.Create(editor.Handle, 0x100, IntPtr.Zero, new IntPtr(lParam));
+        Assert.True(editor.PreFilterMessage(ref m));
+    }
+
     static LauncherForm Options()
     {
         InstallTests.Installed();
@@ -147,13 +164,13 @@ public class BindingDialogTests
         {
             Dialog<BindingEditor>(form, "Keyboard bindings…", editor =>
             {
-                Key(editor, "Brake").PerformClick(); editor.CaptureScan(0x11);
+                Key(editor, "Brake").PerformClick(); Press(editor, 0x40190001);
                 Assert.Equal("W is assigned to Pitch up. Clear that binding first or choose another key.", Status(editor));
-                editor.CaptureScan(0x3f); Assert.Equal("F5", Key(editor, "Brake").Text);
-                Key(editor, "Boost").PerformClick(); editor.CaptureScan(0x153); Assert.Equal("Unbound", Key(editor, "Boost").Text);
-                Key(editor, "Repair").PerformClick(); editor.CaptureScan(1); Assert.Equal("R", Key(editor, "Repair").Text);
+                Press(editor, 0x40470001); Assert.Equal("F5", Key(editor, "Brake").Text);
+                Key(editor, "Boost").PerformClick(); Press(editor, 0x41770001); Assert.Equal("Unbound", Key(editor, "Boost").Text);
+                Key(editor, "Repair").PerformClick(); Press(editor, 0x40090001); Assert.Equal("R", Key(editor, "Repair").Text);
                 LauncherTests.Click(editor, "Twin engine");
-                Key(editor, "Boost").PerformClick(); editor.CaptureScan(0x40);
+                Key(editor, "Boost").PerformClick(); Press(editor, 0x40480001);
                 LauncherTests.Click(editor, "Restore layout defaults");
                 Assert.Equal("Key 44", Key(editor, "Boost").Text);
             });
