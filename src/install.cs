@@ -120,9 +120,11 @@ static class Install {
     using (var target = File.Create(zip)) source.CopyTo(target);
     using (var converter = new ZipArchive(File.OpenRead(zip)))
       foreach (var entry in converter.Entries) {
-        // Every extracted path goes through Safe, so no entry can be written outside Import.
+        // Every extracted path goes through Safe, so no entry can be written outside Import. A folder
+        // entry (empty Name) only creates its folder.
         var path = Safe(root, entry.FullName);
         Directory.CreateDirectory(Path.GetDirectoryName(path));
+        if (entry.Name.Length == 0) continue;
         using (var s = entry.Open()) using (var t = File.Create(path)) s.CopyTo(t);
       }
     File.Delete(zip);
@@ -216,11 +218,11 @@ static class Install {
         status(89, "Installing the game and selected content");
         foreach (var entry in bundle.Entries) {
           var split = entry.FullName.IndexOf('/');
-          if (split < 0) continue;
+          if (split < 0 || entry.Name.Length == 0) continue;
           var section = entry.FullName.Substring(0, split);
           // Entries under base/ are always installed; arcade/ and n64/ entries only when that ROM
-          // was supplied. The first path segment is stripped, and entries with no folder are
-          // skipped.
+          // was supplied. The first path segment is stripped, and entries with no folder and folder
+          // entries are skipped.
           if (section != "base" && !(section == "arcade" && !string.IsNullOrEmpty(arcade)) && !(section == "n64" && !string.IsNullOrEmpty(n64))) continue;
           var target = Safe(stage, entry.FullName.Substring(split + 1));
           Directory.CreateDirectory(Path.GetDirectoryName(target));
