@@ -475,7 +475,7 @@ sealed class LauncherForm : Form
                 // Saving first means unsaved edits still apply to this launch. If the save throws,
                 // the game is not started.
                 save();
-                Process.Start(new ProcessStartInfo(System.IO.Path.Combine(installed, "RacerRevengePC.exe"))
+                Process.Start(new ProcessStartInfo(System.IO.Path.Combine(installed, Install.Game))
                 {
                     Arguments = testPlayCapture ? "--assets ." : "", WorkingDirectory = installed, UseShellExecute = false, CreateNoWindow = true
                 });
