@@ -21,7 +21,7 @@ internal sealed class DiscImage : IDisposable {
   /// <summary>
   /// 64 sectors × 2352 bytes = 150528.
   /// </summary>
-  readonly byte[] cache = new byte[150528]; // 64 2352-byte PS2 sectors
+  readonly byte[] cache = new byte[CacheSectors * 2352];
   /// <summary>
   /// first is the data-track start in physical sectors. cached is the logical sector held at
   /// cache[0], or -1 when nothing is cached.
@@ -95,7 +95,7 @@ internal sealed class DiscImage : IDisposable {
     first = index; stride = physical; payload = data;
     CheckSector(0);
     // Counts only whole sectors after the track start, so a partial last sector is unreadable.
-    Length = ((file.Length / stride - first) * Block);
+    Length = (file.Length / stride - first) * Block;
     return true;
   }
 
