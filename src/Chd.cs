@@ -12,7 +12,7 @@ internal static class Chd
     {
         string media = null;
         // If several metadata lines match, the last one wins. If none match, media stays null.
-        DiscTool.Run(work, "chdman.exe", arguments, stream => { var s = new StreamReader(stream); string line; while ((line = s.ReadLine()) != null) { Match m = Metadata.Match(line); if (m.Success) { media = m.Groups[1].Value; } } }, false);
+        DiscTool.Run(work, "chdman.exe", arguments, stream => { var s = new StreamReader(stream); string line; while ((line = s.ReadLine()) != null) { Match m = Metadata.Match(line); if (m.Success) { media = m.Groups[1].Value; } } });
         return media;
     }
     public static string Extract(ZipArchive bundle, string path, string work)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -60,7 +59,7 @@ internal sealed class PadEditor : Form {
     int r=card.RowCount++;card.RowStyles.Add(new RowStyle(SizeType.AutoSize));card.Controls.Add(TextLabel(action,10,Ink),0,r);card.Controls.Add(field,1,r);
     // Index 0 is "Unbound", so a -1 binding (IndexOf gives -1) selects it. Gold marks a binding
     // that differs from its default.
-    refresh.Add(new Action(()=>{field.SelectedIndex=ids.IndexOf(map[target])+1;field.ForeColor=map[target]==target?Ink:Gold;}));
+    refresh.Add(()=>{field.SelectedIndex=ids.IndexOf(map[target])+1;field.ForeColor=map[target]==target?Ink:Gold;});
     field.SelectedIndexChanged+=delegate{
       // Picking a value during Sync is ignored through updating, so only user picks reach Assign.
       // Sync then redraws every row, because a swap can change another row's binding.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -50,7 +49,7 @@ internal sealed class Disc : IDisposable {
         // 52 bytes is the ELF32 header. It needs the magic, 32-bit class (1), little-endian data
         // (1), e_type 2 (executable) at 16 and e_machine 8 (MIPS) at 18.
         var elf = Prefix(boot, 52);
-        if (elf[0] != 127 || elf[1] != (byte) 'E' || elf[2] != (byte) 'L' || elf[3] != (byte) 'F' ||
+        if (elf[0] != 127 || elf[1] != 'E' || elf[2] != 'L' || elf[3] != 'F' ||
             elf[4] != 1 || elf[5] != 1 || BitConverter.ToUInt16(elf, 16) != 2 || BitConverter.ToUInt16(elf, 18) != 8)
           throw new InvalidDataException("The disc boot file is not a PS2 MIPS executable: " + boot);
         foreach (string core in Core) CheckArchive(core);

@@ -383,9 +383,8 @@ sealed class LauncherForm : Form
     void OptionsPage()
     {
         ResetPage();
-        var size = ClientSize;
         // Only the height changes, to 650 scaled by DPI, and the current width is kept.
-        ClientSize = new System.Drawing.Size(size.Width, (int)(650 * CreateGraphicsDpiScale()));
+        ClientSize = new System.Drawing.Size(ClientSize.Width, (int)(650 * CreateGraphicsDpiScale()));
         Title("Controls & video");
         var s = Settings.Read(installed);
 

@@ -42,7 +42,7 @@ static class Install {
     return null;
   }
 
-  static string Digest(System.IO.Stream s) {
+  static string Digest(Stream s) {
     // Produces lowercase hex without dashes, the form compared against the digests read from the
     // bundle's tables.
     using (var hash = SHA256.Create()) return BitConverter.ToString(hash.ComputeHash(s)).Replace("-", "").ToLowerInvariant();
