@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using WinApp = System.Windows.Forms.Application;
 
 /// <summary>
 /// Modal editor for one KeyboardLayout. While a row is listening, the form reads raw key-down
@@ -144,8 +143,8 @@ internal sealed class BindingEditor : Form, IMessageFilter
     /// The filter is application-wide, so it is added only once the form is shown and removed when
     /// it closes.
     /// </summary>
-    protected override void OnShown(System.EventArgs e) { base.OnShown(e); WinApp.AddMessageFilter(this); }
-    protected override void OnFormClosed(FormClosedEventArgs e) { WinApp.RemoveMessageFilter(this); base.OnFormClosed(e); }
+    protected override void OnShown(System.EventArgs e) { base.OnShown(e); Application.AddMessageFilter(this); }
+    protected override void OnFormClosed(FormClosedEventArgs e) { Application.RemoveMessageFilter(this); base.OnFormClosed(e); }
     public bool PreFilterMessage(ref Message m)
     {
         // Only WM_KEYDOWN and WM_SYSKEYDOWN are taken, and only while this form holds focus. The
