@@ -375,7 +375,7 @@ sealed class LauncherForm : Form
             Minimum = low, Maximum = high, Value = value, Width = 87 };
     }
 
-    float CreateGraphicsDpiScale()
+    float DpiScale()
     {
         using (var graphics = CreateGraphics()) return graphics.DpiX / 96f;
     }
@@ -384,7 +384,7 @@ sealed class LauncherForm : Form
     {
         ResetPage();
         // Only the height changes, to 650 scaled by DPI, and the current width is kept.
-        ClientSize = new System.Drawing.Size(ClientSize.Width, (int)(650 * CreateGraphicsDpiScale()));
+        ClientSize = new System.Drawing.Size(ClientSize.Width, (int)(650 * DpiScale()));
         Title("Controls & video");
         var s = Settings.Read(installed);
 
